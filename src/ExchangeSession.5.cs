@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Management.Automation;
+using System.Management.Automation.Runspaces;
+
+namespace mideDor {
+    public partial class ExchangeSession : IDisposable {
+        private void setGetEvveBexCommandSchemaExchange(ICollection<Command> cmds) {
+            cmds.Add(new Command("Function Get-EvveBexCommandSchemaExchange($name)\r\n" + "{\r\n    $cmdinfo = Invoke-Command -Session $evvebexExchangeSession -Scriptblock  ([Scriptblock]::Create('Get-Command -ErrorAction SilentlyContinue -Name ' + $name)) -ErrorAction SilentlyContinue\r\n" + "\tif ( $cmdinfo -ne $null) {\r\n" + "\t\t$params = @{}\r\n" + "\t\t$scriptBlock = [Scriptblock]::Create($cmdinfo.ScriptBlock)\r\n" + "\t\tforeach ($param in $scriptBlock.Ast.ParamBlock.Parameters) {\r\n" + "\t\t\t$paramName = $param.Name.VariablePath.UserPath\r\n" + "\t\t\t$staticType = $param.StaticType.Name\r\n" + "\t\t\t$isBinary = $staticType -eq 'Byte[]'\r\n" + "\t\t\t$isBoolean = $staticType -eq 'Boolean' -or $param.Attributes.TypeName.FullName -eq 'System.Nullable[bool]'\r\n" + "\t\t\t$isSwitch = $staticType -eq 'SwitchParameter'\r\n" + "\t\t\t$isCredential = $staticType -eq 'PSCredential'\r\n" + "\t\t\t$isSecureString = $staticType -eq 'SecureString'\r\n" + "            if ($isBinary) {\r\n" + "                $isMV = $False\r\n" + "            } else {\r\n" + "                $isMV = (\r\n" + "                    ($staticType -match '.*\\[\\]') -or\r\n" + "                    ($param.Attributes.TypeName.Extent.Text -match '(Microsoft.Exchange.Data.MultiValuedProperty|List|Collection|\\[\\])')\r\n" + "                )\r\n" + "            }\r\n" + "    \t\t$params.Add($paramName, (New-Object -TypeName PSObject -Prop @{\r\n" + "                'Name' = $paramName; 'isSwitch' = $isSwitch;\r\n" + "                'isBoolean' = $isBoolean; 'isMV' = $isMV; 'isCredential' = $isCredential; 'isBinary' = $isBinary; 'isSecureString' = $isSecureString}))\r\n" + "\t\t}\r\n" + "        if ($cmdInfo.Parameters.ContainsKey('Confirm')) {\r\n" + "    \t\t$params.Add('Confirm', (New-Object -TypeName PSObject -Prop @{\r\n" + "                'Name' = 'Confirm'; 'isSwitch' = $True; 'isBoolean' = $False; 'isMV' = $False; 'isCredential' = $False;\r\n" + "                'isBinary' = $False; 'isSecureString' = $False}))\r\n" + "        }\r\n" + "        return (@{ 'Name' = $cmdinfo.Name; 'Parameters' = $params} | ConvertTo-Json)\r\n" + "\t}\r\n" + "\treturn $null\r\n    }", true));
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+
+namespace mideDor
+{
+  public partial class ExchangeSession : IDisposable
+  {
+    /// <summary>
+    /// Builds " -name value" for a command line; values must expose Count and an indexer. With
+    /// Count 0 the array branch yields " -name @()".
+    /// </summary>
+    private string getMultiValuedParams(string name, dynamic values)
+    {
+      // Only names containing "Enabled" with one true/false value become $true or $false, so a
+      // literal "true" for other names stays quoted.
+      if (values.Count == 1 && name.Contains("Enabled") && (values[0].ToString().Equals("false", StringComparison.OrdinalIgnoreCase) || values[0].ToString().Equals("true", StringComparison.OrdinalIgnoreCase)))
+      {
+        return " -" + name + " " + (values[0].ToString().Equals("false", StringComparison.OrdinalIgnoreCase) ? "$false" : "$true");
+      }
+      if (values.Count == 1)
+      {
+        return " -" + name + " " + this.quoteString(values[0]);
+      }
+      // Two values give " -name @(q1, q2)", each element passed through quoteString.
+      string str = "@(";
+      int objectValue = 0;
+      while (objectValue < values.Count)
+      {
+        if (objectValue > 0)
+          str += ", ";
+        str += this.quoteString(values[objectValue]);
+        objectValue++;
+      }
+      str += ")";
+      return " -" + name + " " + str;
+    }
+  }
+}

@@ -1,0 +1,25 @@
+using Nancy;
+using Nancy.ErrorHandling;
+
+namespace mideDor
+{
+
+
+    /// <summary>
+    /// Replaces any error status response that is not already JSON with a uniform error body
+    /// carrying the status name and code.
+    /// </summary>
+    public class StatusCodeHandler : IStatusCodeHandler
+    {
+        public bool HandlesStatusCode(HttpStatusCode statusCode, NancyContext context)
+        {
+            // Exact comparison, so JSON with a charset suffix still gets replaced.
+            return ((int)statusCode >= 400) && (!context.Response.ContentType.Equals("application/json"));
+        }
+
+        public void Handle(HttpStatusCode statusCode, NancyContext context)
+        {
+            context.Response = ErrorResponse.FromMessage(statusCode.ToString(), statusCode);
+        }
+    }
+}
