@@ -14,6 +14,13 @@ namespace mideDor
 {
     public class Bootstrapper : DefaultNancyBootstrapper
     {
+        private readonly ExchangeSessionManager sessionManager;
+
+        public Bootstrapper(ExchangeSessionManager sessionManager)
+        {
+            this.sessionManager = sessionManager;
+        }
+
         protected override void ApplicationStartup(TinyIoCContainer container, IPipelines pipelines)
         {
             // Added at the end so that earlier error handlers run first. Any unhandled exception
@@ -56,6 +63,7 @@ namespace mideDor
         protected override void ConfigureApplicationContainer(TinyIoCContainer container)
         {
             base.ConfigureApplicationContainer(container);
+            container.Register(sessionManager);
             // Maps this assembly to the namespace of its embedded views, so the resource view
             // provider can find them.
             ResourceViewLocationProvider.RootNamespaces.Add(Assembly.GetAssembly(typeof(ExchangeModule)), "mideDor.Views");

@@ -1,5 +1,3 @@
-using Microsoft.PowerShell;
-using Microsoft.PowerShell.Commands;
 using Nancy;
 using System;
 using System.Collections.Generic;

@@ -1,8 +1,6 @@
 namespace mideDor
 {
-    using Logging;
     using Microsoft.Win32;
-    using Nancy;
     using Nancy.Json;
     using Newtonsoft.Json;
     using System;
@@ -140,6 +138,11 @@ namespace mideDor
             resetErrorMessages.Add("is not recognized as the name of a cmdlet");
             resetErrorMessages.Add("change the connection string and try the request again");
 
+            foreach (ResourceDescriptor resource in resourceList)
+            {
+                resources[resource.resourceName] = resource;
+            }
+
             // Additional error messages could be defined in CUSTOM_ERRORS_KEY under HKEY_LOCAL_MACHINE
 
             try
@@ -276,12 +279,12 @@ namespace mideDor
 
         private bool isSameUsername(string username)
         {
-            return username.Equals(this.username, StringComparison.OrdinalIgnoreCase);
+            return username != null && username.Equals(this.username, StringComparison.OrdinalIgnoreCase);
         }
 
         private bool isSamePassword(string password)
         {
-            return password.Equals(this.password);
+            return password != null && password.Equals(this.password);
         }
 
         private bool isSameAppId(string appId)
@@ -775,6 +778,139 @@ namespace mideDor
 
             var results = invoke(new Command(command, true), false);
             return psObjectsToRecords(results, resourceName);
+        }
+
+        bool recipientLookupDisabled
+        {
+            get { return noex; }
+        }
+
+        protected class ResourceDescriptor
+        {
+            public readonly string resourceName;
+            public readonly string recipientType;
+            public readonly string[] secondaryResourceSetters;
+            public readonly string[] secondaryResourceGetters;
+
+            public ResourceDescriptor(string resourceName, string recipientType, string[] secondaryResourceSetters, string[] secondaryResourceGetters)
+            {
+                this.resourceName = resourceName;
+                this.recipientType = recipientType;
+                this.secondaryResourceSetters = secondaryResourceSetters;
+                this.secondaryResourceGetters = secondaryResourceGetters;
+            }
+        }
+
+        // Exchange 2007 runs in this process, so the credentials are checked by a Windows logon first.
+        private void authenticateSession()
+        {
+            string[] parts = username.Split('\\');
+            IntPtr token = IntPtr.Zero;
+            // LOGON32_LOGON_NETWORK, LOGON32_PROVIDER_DEFAULT
+            if (!LogonUser(parts[parts.Length - 1], parts.Length > 1 ? parts[0] : null, password, 3, 0, ref token))
+            {
+                throw new ExchangeException("Logon failure: unknown user name or bad password.", HttpStatusCode.Unauthorized);
+            }
+            CloseHandle(token);
+        }
+
+        private string addDC(string cmd)
+        {
+            return (dc != null && !mg) ? cmd + formatArg("DomainController", dc) : cmd;
+        }
+
+        private Record psObjectToRecord(PSObject psObject, string resourceName)
+        {
+            return psMergeObjectToRecord(new Record(), psObject);
+        }
+
+        private List<Record> psObjectsToRecords(ICollection<PSObject> psObjects, string resourceName)
+        {
+            return psObjects.Where(o => o != null).Select(o => psObjectToRecord(o, resourceName)).ToList();
+        }
+
+        private Record psMergeObjectToRecord(Record record, PSObject psObject)
+        {
+            foreach (PSPropertyInfo property in psObject.Properties)
+            {
+                record[property.Name] = psValueToRecordValue(property.Value);
+            }
+            return record;
+        }
+
+        private Record psSubObjectToRecord(PSObject psObject)
+        {
+            return psMergeObjectToRecord(new Record(), psObject);
+        }
+
+        // Plain values stay, collections become lists and other objects Records.
+        private object psValueToRecordValue(object value)
+        {
+            PSObject psObject = value as PSObject;
+            object baseObject = psObject != null ? psObject.BaseObject : value;
+            if (baseObject == null || baseObject is string || baseObject is ValueType)
+            {
+                return baseObject;
+            }
+            if (baseObject is System.Collections.IEnumerable)
+            {
+                System.Collections.ArrayList list = new System.Collections.ArrayList();
+                foreach (object item in (System.Collections.IEnumerable)baseObject)
+                {
+                    list.Add(psValueToRecordValue(item));
+                }
+                return list;
+            }
+            return psSubObjectToRecord(psObject ?? new PSObject(value));
+        }
+
+        private string recordToJson(Record record)
+        {
+            StringWriter writer = new StringWriter();
+            this.jsonSerializer.Serialize(writer, record);
+            return writer.ToString();
+        }
+
+        private string jsonRecordToParams(string cmdlet, string json)
+        {
+            if (string.IsNullOrEmpty(json))
+            {
+                return "";
+            }
+            return recordToParams(cmdlet, this.jsonSerializer.Deserialize(new StringReader(json), typeof(Record)) as Record);
+        }
+
+        // Graph needs a MailNickname to create users and groups: one is made from the UPN or the display name.
+        private string getMailNicknameParamIfNecessary(string cmdlet, Record record, string paramName, string value)
+        {
+            if (record.ContainsKey("MailNickname"))
+            {
+                return "";
+            }
+            if (cmdlet.Equals("New-MgUser") && paramName.Equals("UserPrincipalName", StringComparison.OrdinalIgnoreCase))
+            {
+                return formatArg("MailNickname", value.Split('@')[0]);
+            }
+            if (cmdlet.Equals("New-MgGroup") && paramName.Equals("DisplayName", StringComparison.OrdinalIgnoreCase))
+            {
+                return formatArg("MailNickname", new string(value.Where(char.IsLetterOrDigit).ToArray()));
+            }
+            return "";
+        }
+
+        private string getRequiredDefaultParamsForMgResources(string parameters, string cmdlet)
+        {
+            string s = "";
+            if (cmdlet.Equals("New-MgUser") && !parameters.Contains(" -AccountEnabled"))
+            {
+                s += " -AccountEnabled";
+            }
+            if (cmdlet.Equals("New-MgGroup"))
+            {
+                s += parameters.Contains(" -MailEnabled") ? "" : " -MailEnabled:$false";
+                s += parameters.Contains(" -SecurityEnabled") ? "" : " -SecurityEnabled";
+            }
+            return s;
         }
     }
 }
