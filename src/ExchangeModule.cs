@@ -92,9 +92,11 @@ namespace mideDor
             return Request.Query[name].HasValue ? (string)Request.Query[name] : null;
         }
 
+        // Nancy's binder copies only settable properties into a new model, so the JSON object is read
+        // by the Bootstrapper's body deserializer itself.
         private Record body()
         {
-            return this.Bind<Record>();
+            return (Record)new JSONRecordBodyDeserializer().Deserialize(Request.Headers.ContentType, Request.Body, new BindingContext { DestinationType = typeof(Record) });
         }
 
         public void Dispose()

@@ -289,7 +289,7 @@ namespace mideDor
         $id = Get-MgDirectoryRole-DirectoryRoleId $identity
         return
     }
-    return ""https://graph.microsoft.com/v1.0/directoryObjects/"" + $id.Id
+    return ""https://graph.microsoft.com/v1.0/directoryObjects/"" + $id
 }", true));
             // Tries a user first. If no single user matches, it falls back to resolving the
             // identity as a directory role.
@@ -299,7 +299,7 @@ namespace mideDor
     if ( $id -eq $null) {
         return Get-MgDirectoryRole-DirectoryRoleId $identity
     } else {
-        return $id.Id
+        return $id
     }
 }", true));
 			// search for a single user matching the provided identity trying progressively wider search parameters. 

@@ -105,7 +105,7 @@ namespace mideDor
                             }
                             else
                             {
-                                s += " -" + paramName + " " + formatArg(paramName, o[0]);
+                                s += formatArg(paramName, o[0]);
                                 s += getMailNicknameParamIfNecessary(cmdlet, record, paramName, o[0]);
                             }
                         }
@@ -118,7 +118,7 @@ namespace mideDor
                     }
                     else
                     {
-                        s += " -" + paramName + " " + formatArg(paramName, (o.Count == 0) ? "" : o[0]);
+                        s += formatArg(paramName, (o.Count == 0) ? "" : o[0]);
                     }
 
                     // Identity, Id, DomainController and TenantId stay in the record after use.

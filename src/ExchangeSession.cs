@@ -80,7 +80,7 @@ namespace mideDor
             "Remove-MgDirectoryDeletedItem",
 
             // SharePoint Online
-            "Add-SPOUser", "Get-SPOExternalUser", "Get-SPOSiteGroup", "Get-SPOUser", "Remove-SPOExternalUser",
+            "Add-SPOUser", "Get-SPOExternalUser", "Get-SPOSiteGroup", "New-SPOSiteGroup", "Get-SPOUser", "Remove-SPOExternalUser",
             "Remove-SPOSiteGroup", "Remove-SPOUser", "Set-SPOSiteGroup", "Set-SPOUser",
 
             // Misc

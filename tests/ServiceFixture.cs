@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using Nancy.Hosting.Self;
 using Newtonsoft.Json.Linq;
@@ -12,15 +13,19 @@ namespace mideDor.Tests
     /// <summary>The service as Program starts it, on a port of its own, for every test of the run.</summary>
     public class ServiceFixture : IDisposable
     {
-        public const string Url = "http://localhost:18080/";
         private readonly ExchangeSessionManager sessionManager = new ExchangeSessionManager();
         private readonly NancyHost host;
-        private readonly HttpClient client = new HttpClient { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromMinutes(5) };
+        private readonly HttpClient client;
 
         public ServiceFixture()
         {
-            host = new NancyHost(new Bootstrapper(sessionManager), new HostConfiguration { RewriteLocalhost = false }, new Uri(Url));
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = new Uri("http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/");
+            probe.Stop();
+            host = new NancyHost(new Bootstrapper(sessionManager), new HostConfiguration { RewriteLocalhost = false }, url);
             host.Start();
+            client = new HttpClient { BaseAddress = url, Timeout = TimeSpan.FromMinutes(5) };
         }
 
         public static readonly Dictionary<string, string> OnPremises = new Dictionary<string, string>

@@ -23,4 +23,9 @@ function Get-ChildItem {
     Microsoft.PowerShell.Management\Get-ChildItem @PSBoundParameters
 }
 
+# The directory cmdlets, over $StandInDirectory: one table that the host shares between all its runspaces.
+. $PSScriptRoot/Exchange.ps1
+. $PSScriptRoot/Graph.ps1
+. $PSScriptRoot/SharePoint.ps1
+
 Export-ModuleMember -Function *

@@ -1,0 +1,1 @@
+# Stand-in for SharePoint: filled by its issue.
