@@ -306,7 +306,7 @@ namespace mideDor
 			// The value $null is returned in case no user is found matching the identity or for multiple users
 			cmds.Add(new Command(
 @"Function Get-MgUser-UserId($identity) {
-	$id = Get-MgUser -Search '""DisplayName:$identity"" OR ""Mail:$identity"" OR ""UserPrincipalName:$identity""' -ConsistencyLevel ""eventual""
+	$id = Get-MgUser -Search ('""DisplayName:{0}"" OR ""Mail:{0}"" OR ""UserPrincipalName:{0}""' -f $identity) -ConsistencyLevel ""eventual""
 	if ( $id -eq $null -or $id -is [system.array]){
 		return Get-Recipient-ObjectId $identity
 	} else {
@@ -315,7 +315,7 @@ namespace mideDor
 }", true));
 			cmds.Add(new Command(
 @"Function Get-MgGroup-GroupId($identity) {
-	$id = Get-MgGroup -Search '""DisplayName:$identity"" OR ""Mail:$identity""'
+	$id = Get-MgGroup -Search ('""DisplayName:{0}"" OR ""Mail:{0}""' -f $identity)
 	if ( $id -eq $null -or $id -is [system.array]) {
 		return Get-Recipient-ObjectId $identity
 	} else {

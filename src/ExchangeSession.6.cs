@@ -66,8 +66,8 @@ namespace mideDor
                             if (cmdlet.Equals("Set-MgUserLicense"))
                             {
                                 // The license cmdlet builds its parameters from the whole record
-                                // rather than from this field's values.
-                                s += getSetMgUserLicenseParams(record);
+                                // rather than from this field's values, once for all its fields.
+                                s += s.Contains(" -AddLicenses ") ? "" : getSetMgUserLicenseParams(record);
                             }
                             else
                             {

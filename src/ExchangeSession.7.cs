@@ -111,7 +111,7 @@ namespace mideDor
         {
             // LicenseOptions may hold one Record or a list of them; values of any other type add
             // no disabled plans.
-            if (values is List<Record>)
+            if (values is System.Collections.IList)
             {
                 foreach (var item in values)
                 {
