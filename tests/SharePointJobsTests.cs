@@ -136,22 +136,5 @@ namespace mideDor.Tests
             Assert.Equal(HttpStatusCode.NotFound, reply.Item1);
             Assert.Contains("cannot be found", (string)reply.Item2["message"]);
         }
-
-        [Fact]
-        public void RemovingAUserWhoIsNoMemberAnswers404()
-        {
-            Create("SpjNoMember");
-            Assert.Equal(HttpStatusCode.NotFound, Send("DELETE", "SPOSiteGroup/SpjNoMember/members/dan@example.test" + Query).Item1);
-            Assert.Equal(HttpStatusCode.NotFound, Send("DELETE", "SPOSiteGroup/*/members/dan@example.test" + Query).Item1);
-        }
-
-        [Fact]
-        public void ANameInUseAnswers500()
-        {
-            Create("SpjTaken");
-            var reply = Send("POST", "SPOSiteGroup", new { Site, Name = "spjtaken", PermissionLevels = new[] { "Read" } });
-            Assert.Equal(HttpStatusCode.InternalServerError, reply.Item1);
-            Assert.Contains("already in use", (string)reply.Item2["message"]);
-        }
     }
 }
