@@ -12,12 +12,6 @@ namespace mideDor.Tests
     {
         private readonly ServiceFixture service;
 
-        // Lists and true are JSON only when asked for; a Record is JSON whatever the request accepts.
-        private static Dictionary<string, string> Json(Dictionary<string, string> headers)
-        {
-            return new Dictionary<string, string>(headers) { { "Accept", "application/json" } };
-        }
-
         public ExchangeJobsTests(ServiceFixture service)
         {
             this.service = service;
@@ -25,14 +19,14 @@ namespace mideDor.Tests
 
         private JToken Ok(string method, string path, object body = null, Dictionary<string, string> headers = null)
         {
-            var reply = service.Send(method, path, Json(headers ?? ServiceFixture.OnPremises), body);
+            var reply = service.Send(method, path, headers ?? ServiceFixture.OnPremises, body);
             Assert.True(reply.Item1 == HttpStatusCode.OK, reply.Item1 + " " + reply.Item2);
             return reply.Item2;
         }
 
         private System.Tuple<HttpStatusCode, JToken> Send(string method, string path, object body = null)
         {
-            return service.Send(method, path, Json(ServiceFixture.OnPremises), body);
+            return service.Send(method, path, ServiceFixture.OnPremises, body);
         }
 
         private static Dictionary<string, object> NewRecipient(string kind, string name)

@@ -12,7 +12,7 @@ namespace mideDor.Tests
     public class GraphJobsTests
     {
         private const string Pack = "6fd2c87f-b296-42f0-b197-1e91e994b900", Ems = "efccb6f7-5641-4e0e-bd10-b4976e1bf68e";
-        private static readonly Dictionary<string, string> Msol = Json(ServiceFixture.Msol("MSOL:")), NoEx = Json(ServiceFixture.Msol("MSOL-NOEX:", false));
+        private static readonly Dictionary<string, string> Msol = ServiceFixture.Msol("MSOL:"), NoEx = ServiceFixture.Msol("MSOL-NOEX:", false);
         private readonly ServiceFixture service;
         // xunit makes a new instance for each test, so each test has names of its own.
         private readonly string name = "Gj" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -20,13 +20,6 @@ namespace mideDor.Tests
         public GraphJobsTests(ServiceFixture service)
         {
             this.service = service;
-        }
-
-        // Without an Accept header, Nancy looks for a view to answer a bare true.
-        private static Dictionary<string, string> Json(Dictionary<string, string> headers)
-        {
-            headers["Accept"] = "application/json";
-            return headers;
         }
 
         private JToken Ok(string method, string path, Dictionary<string, string> headers, object body = null)

@@ -26,6 +26,8 @@ namespace mideDor.Tests
             host = new NancyHost(new Bootstrapper(sessionManager), new HostConfiguration { RewriteLocalhost = false }, url);
             host.Start();
             client = new HttpClient { BaseAddress = url, Timeout = TimeSpan.FromMinutes(5) };
+            // As curl does: lists and true are negotiated, and without an Accept header Nancy looks for a view.
+            client.DefaultRequestHeaders.Accept.ParseAdd("application/json");
         }
 
         public static readonly Dictionary<string, string> OnPremises = new Dictionary<string, string>

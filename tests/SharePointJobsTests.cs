@@ -18,14 +18,11 @@ namespace mideDor.Tests
             this.service = service;
         }
 
-        // Lists and true answer JSON only when the request accepts it; a Record always does.
         private static Dictionary<string, string> Headers(bool noex)
         {
-            var headers = noex
+            return noex
                 ? ServiceFixture.Msol("MSOL-NOEX:https://example-admin.sharepoint.test", false)
                 : ServiceFixture.Msol("MSOL:https://example-admin.sharepoint.test");
-            headers["Accept"] = "application/json";
-            return headers;
         }
 
         private System.Tuple<HttpStatusCode, JToken> Send(string method, string path, object body = null, bool noex = false)
