@@ -229,6 +229,17 @@ namespace mideDor.Tests
         }
 
         [Fact]
+        public void Exchange2007CreatesAndReadsThroughTheWindowsLogon()
+        {
+            var headers = new Dictionary<string, string>
+            {
+                { "server", "EX2K7:mail.example.test" }, { "dc", "dc1.example.test" }, { "username", @"EXAMPLE\admin" }, { "password", "secret" },
+            };
+            Ok("POST", "Mailbox", NewRecipient("Mailbox", "xj2007"), headers);
+            Assert.Equal("xj2007 shown", (string)Ok("GET", "Mailbox/xj2007", null, headers)["DisplayName"]);
+        }
+
+        [Fact]
         public void SessionWithoutExchangeAnswers404()
         {
             var reply = service.Send("GET", "Mailbox/xjnone", ServiceFixture.Msol("MSOL-NOEX:", false));
