@@ -249,7 +249,7 @@ namespace mideDor
 
         private List<string> getDistributionGroupMembers(string identity)
         {
-            string cmd = "Get-DistributionGroupMember" + formatArg("Identity", identity) + "-ResultSize unlimited";
+            string cmd = "Get-DistributionGroupMember" + formatArg("Identity", identity) + " -ResultSize unlimited";
             cmd = addDC(cmd);
             string[] filter = { "Identity" };
             return getMemberIdentities(cmd, filter);
@@ -350,6 +350,7 @@ namespace mideDor
                 return psObjectsToRecords(result, "MoveRequest");
             } catch (Exception ex) {
                 Logger.error(ex.ToString());
+                throw;
             }
             return null;
         }

@@ -59,12 +59,11 @@ namespace mideDor
 
         private List<Record> getMgUserLicenseDetail(string userId)
         {
-            // Asks for subscribed SKUs whose SkuPartNumber matches the user's assigned licences,
-            // so ServicePlans here lists every plan of the SKU with its ProvisioningStatus as the
-            // tenant reports it. The inner plans are flattened to pscustomobjects so
-            // psObjectsToRecords sees plain properties.
+            // Asks for the user's own licence details, so ServicePlans here lists every plan of
+            // each assigned SKU with its ProvisioningStatus for this user. The inner plans are
+            // flattened to pscustomobjects so psObjectsToRecords sees plain properties.
             Command getMgUserLicenseDetail =
-                new Command("Get-MgSubscribedSku -Search \"SkuPartNumber:$((Get-MgUserLicenseDetail" + formatIdentity("MgUser", userId) + ").SkuPartNumber)\" | ForEach-Object {\r\n" +
+                new Command("Get-MgUserLicenseDetail" + formatIdentity("MgUser", userId) + " | ForEach-Object {\r\n" +
                 "    [pscustomobject]@{\r\n" +
                 "        Id = $_.Id\r\n" +
                 "        SkuId = $_.SkuId\r\n" +
@@ -230,10 +229,15 @@ namespace mideDor
         {
             // Deletes every user found in the directory's deleted items. Per-item errors are
             // silenced and confirmation is suppressed, so true is returned even if some items were
-            // not removed. Only the first page returned by the Get request is processed.
+            // not removed. Every page of the Get request is processed, following its nextLink.
             string cmdText =
-            "(Invoke-MgGraphRequest -Uri https://graph.microsoft.com/v1.0/directory/deletedItems/microsoft.graph.User -Method Get).value | ForEach-Object {\r\n" +
-            "    (Remove-MgDirectoryDeletedItem -DirectoryObjectId $_.id -ErrorAction SilentlyContinue -Confirm:$false)\r\n" +
+            "$uri = 'https://graph.microsoft.com/v1.0/directory/deletedItems/microsoft.graph.User'\r\n" +
+            "while ($uri) {\r\n" +
+            "    $page = Invoke-MgGraphRequest -Uri $uri -Method Get\r\n" +
+            "    $page.value | ForEach-Object {\r\n" +
+            "        (Remove-MgDirectoryDeletedItem -DirectoryObjectId $_.id -ErrorAction SilentlyContinue -Confirm:$false)\r\n" +
+            "    }\r\n" +
+            "    $uri = $page.'@odata.nextLink'\r\n" +
             "}";
             invoke(new Command(cmdText, true), false);
             return true;

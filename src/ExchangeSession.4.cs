@@ -86,7 +86,7 @@ namespace mideDor
 
         private ICollection<PSObject> invoke(Runspace r, ICollection<Command> EMSCommands, bool ignoreErrors = false)
         {
-            Pipeline pipeline = r.CreatePipeline();
+            using Pipeline pipeline = r.CreatePipeline();
 			foreach (Command cmd in EMSCommands)
 			{
 				Logger.info(cmd.CommandText);
@@ -287,7 +287,6 @@ namespace mideDor
     $id = Get-MgUser-UserId $identity
     if ( $id -eq $null) {
         $id = Get-MgDirectoryRole-DirectoryRoleId $identity
-        return
     }
     return ""https://graph.microsoft.com/v1.0/directoryObjects/"" + $id
 }", true));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Security;
@@ -25,6 +26,8 @@ namespace mideDor
 
                     // Now get the sku service plan objects
                     string getSkuServicePlanCmd = "Get-MgSubscribedSku -All | where { ($_.SkuId -eq " + quoteString(skuId) + ") -OR ($_.SkuPartNumber -eq " + quoteString(skuId) + ") }";
+                    // The SkuId of the SKU found, so an entry named by part number is keyed by it too.
+                    skuId = this.invoke(new Command("(" + getSkuServicePlanCmd + ").SkuId", true), false).FirstOrDefault()?.ToString() ?? skuId;
                     string disabledPlansClause = getInClauseForValues(record.GetValues("DisabledPlans"));
                     // The lookup matches the value against both SkuId and SkuPartNumber, so a
                     // record giving only a part number still finds its plans. Only plans named in
@@ -45,10 +48,10 @@ namespace mideDor
                     }
                     disabledServicePlans += ")";
 
-                    string skuObject = "@{SkuId = " + quoteString(record.GetFirstValue("SkuId")) + "\r\nDisabledPlans = " + disabledServicePlans + "\r\n}";
+                    string skuObject = "@{SkuId = " + quoteString(skuId) + "\r\nDisabledPlans = " + disabledServicePlans + "\r\n}";
                     // The entry is keyed by SkuId, the key getLicenseObjects looks up.
                     // Dictionary.Add throws if the same SkuId is added twice.
-                    result.Add(record.GetFirstValue("SkuId"), skuObject);
+                    result.Add(skuId, skuObject);
                 }
             }
         }

@@ -379,7 +379,6 @@ namespace mideDor
             if (ex2k7)
             {
                 // Exchange 2007 on prem - Create exchange management shell
-                server = server.Substring(EX2K7_PREFIX.Length);
                 RunspaceConfiguration config = RunspaceConfiguration.Create();
                 PSSnapInException warning;
                 config.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out warning);
@@ -411,18 +410,28 @@ namespace mideDor
             {
                 newRunspace = RunspaceFactory.CreateRunspace();
             }
-            newRunspace.Open();
-
-            List<Command> commands = new List<Command>();
-
-            defineSchemaHelpers(commands);
-
-            if (mg)
+            try
             {
-                defineMgIdentityHelpers(commands);
-            }
+                newRunspace.Open();
 
-            invoke(newRunspace, commands, false);
+                List<Command> commands = new List<Command>();
+
+                defineSchemaHelpers(commands);
+
+                if (mg)
+                {
+                    defineMgIdentityHelpers(commands);
+                }
+
+                invoke(newRunspace, commands, false);
+            }
+            catch (Exception)
+            {
+                // Closes the new runspace and counts it out before the error goes on
+                this.runspace = newRunspace;
+                destroyCurrentRunspace();
+                throw;
+            }
 
             return newRunspace;
         }
@@ -458,7 +467,7 @@ namespace mideDor
                     }
                     catch (Exception e1)
                     {
-                        resetCurrentRunspace(); // Calls below will fail - reset and throw
+                        destroyCurrentRunspace(); // Calls below will fail - close and throw
                         throw e1;
                     }
                 }
@@ -467,7 +476,7 @@ namespace mideDor
             }
             catch (Exception e)
             {
-                resetCurrentRunspace();
+                destroyCurrentRunspace();
                 throw e;
             }
         }
@@ -522,7 +531,7 @@ namespace mideDor
         private void setExchangeServer(ICollection<Command> colCommands)
         {
             // Exchange 2007 on prem
-            colCommands.Add(new Command("Set-ExchangeServer " + quoteString(server), true));
+            colCommands.Add(new Command("Set-ExchangeServer " + quoteString(server.Substring(EX2K7_PREFIX.Length)), true));
         }
 
         private void setSpolIfNecessary(ICollection<Command> colCommands)

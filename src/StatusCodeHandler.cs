@@ -13,8 +13,8 @@ namespace mideDor
     {
         public bool HandlesStatusCode(HttpStatusCode statusCode, NancyContext context)
         {
-            // Exact comparison, so JSON with a charset suffix still gets replaced.
-            return ((int)statusCode >= 400) && (!context.Response.ContentType.Equals("application/json"));
+            // JSON with a charset suffix is kept too.
+            return ((int)statusCode >= 400) && (!context.Response.ContentType.StartsWith("application/json"));
         }
 
         public void Handle(HttpStatusCode statusCode, NancyContext context)

@@ -237,6 +237,11 @@ namespace mideDor.Tests
             };
             Ok("POST", "Mailbox", NewRecipient("Mailbox", "xj2007"), headers);
             Assert.Equal("xj2007 shown", (string)Ok("GET", "Mailbox/xj2007", null, headers)["DisplayName"]);
+            using (var sessions = new ExchangeSessionManager())
+            {
+                ExchangeSession session = sessions.getSession(headers["server"], headers["dc"], headers["username"], headers["password"], null, null, null, null);
+                Assert.Same(session, sessions.getSession(headers["server"], headers["dc"], headers["username"], headers["password"], null, null, null, null));
+            }
         }
 
         [Fact]

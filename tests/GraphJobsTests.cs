@@ -97,6 +97,10 @@ namespace mideDor.Tests
             });
             Assert.Equal(Ems, (string)user["Licenses"]);
             Assert.Equal("c1ec4a95-1f05-45b3-a911-aa3fa01094f5", (string)user["AssignedLicenses"].Single()["DisabledPlans"].Single());
+            Assert.Equal("INTUNE_A", (string)user["LicenseOptions"]["DisabledPlans"]);
+            // The same option, given by part number.
+            user = Ok("PUT", "MgUser", Msol, new { Id = id, AddLicenses = new[] { "EMS" }, LicenseOptions = new { SkuPartNumber = "EMS", DisabledPlans = new[] { "AAD_PREMIUM" } } });
+            Assert.Equal("AAD_PREMIUM", (string)user["LicenseOptions"]["DisabledPlans"]);
         }
 
         [Fact]

@@ -25,6 +25,13 @@ namespace mideDor.Tests
             Assert.Equal("NotFound", (string)reply.Item2["message"]);
         }
 
+        [Fact]
+        public void JsonErrorWithACharsetIsKept()
+        {
+            var context = new Nancy.NancyContext { Response = new Nancy.Response { ContentType = "application/json; charset=utf-8" } };
+            Assert.False(new StatusCodeHandler().HandlesStatusCode(Nancy.HttpStatusCode.BadRequest, context));
+        }
+
         [Theory]
         [InlineData("server", "Missing server.")]
         [InlineData("username", "Missing username.")]

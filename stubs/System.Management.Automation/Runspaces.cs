@@ -44,7 +44,7 @@ namespace System.Management.Automation.Runspaces
         }
     }
 
-    public class Pipeline
+    public class Pipeline : IDisposable
     {
         private readonly Runspace runspace;
 
@@ -68,6 +68,11 @@ namespace System.Management.Automation.Runspaces
                 Error.Write(error);
             }
             return reply.output;
+        }
+
+        /// <summary>The host keeps nothing of a pipeline once Invoke has answered: nothing to release.</summary>
+        public void Dispose()
+        {
         }
     }
 

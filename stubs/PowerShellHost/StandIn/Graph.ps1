@@ -176,8 +176,8 @@ function Remove-MgUser {
 
 function Get-MgSubscribedSku {
     [CmdletBinding()]
-    param([switch]$All, [string]$Search)
-    Select-GraphObject (Get-GraphTenant).Skus -Search $Search -All
+    param([switch]$All)
+    Select-GraphObject (Get-GraphTenant).Skus -All
 }
 
 function Get-MgUserLicenseDetail {
