@@ -26,8 +26,9 @@ namespace mideDor
 
                     // Now get the sku service plan objects
                     string getSkuServicePlanCmd = "Get-MgSubscribedSku -All | where { ($_.SkuId -eq " + quoteString(skuId) + ") -OR ($_.SkuPartNumber -eq " + quoteString(skuId) + ") }";
-                    // The SkuId of the SKU found, so an entry named by part number is keyed by it too.
-                    skuId = this.invoke(new Command("(" + getSkuServicePlanCmd + ").SkuId", true), false).FirstOrDefault()?.ToString() ?? skuId;
+                    // An entry named by part number is keyed by the SkuId of the SKU found.
+                    if (skuId != record.GetFirstValue("SkuId"))
+                        skuId = this.invoke(new Command("(" + getSkuServicePlanCmd + ").SkuId", true), false).FirstOrDefault()?.ToString() ?? skuId;
                     string disabledPlansClause = getInClauseForValues(record.GetValues("DisabledPlans"));
                     // The lookup matches the value against both SkuId and SkuPartNumber, so a
                     // record giving only a part number still finds its plans. Only plans named in
