@@ -25,7 +25,7 @@ namespace mideDor
         {
             // Added at the end so that earlier error handlers run first. Any unhandled exception
             // then becomes a JSON error reply.
-            pipelines.OnError.AddItemToEndOfPipeline((z, a) => ErrorResponse.FromException(a));
+            pipelines.OnError.AddItemToEndOfPipeline((context, exception) => ErrorResponse.FromException(exception));
             
             base.ApplicationStartup(container, pipelines);
         }

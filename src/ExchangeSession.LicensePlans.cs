@@ -33,9 +33,9 @@ namespace mideDor
                     // The lookup matches the value against both SkuId and SkuPartNumber, so a
                     // record giving only a part number still finds its plans. Only plans named in
                     // DisabledPlans survive the filter.
-                    Command statusCommand = new Command("(" + getSkuServicePlanCmd + ").ServicePlans | where ServicePlanName -in (" + disabledPlansClause + ")", true);
-                    ICollection<PSObject> statusOutput = this.invoke(statusCommand, false);
-                    List<Record> servicePlans = this.psObjectsToRecords(statusOutput, "ServicePlans");
+                    Command servicePlansCommand = new Command("(" + getSkuServicePlanCmd + ").ServicePlans | where ServicePlanName -in (" + disabledPlansClause + ")", true);
+                    ICollection<PSObject> servicePlansOutput = this.invoke(servicePlansCommand, false);
+                    List<Record> servicePlans = this.psObjectsToRecords(servicePlansOutput, "ServicePlans");
 
                     // Build a license object for the SKU with its disabled service plans.
                     string disabledServicePlans = "@(";

@@ -22,13 +22,13 @@ namespace mideDor
       }
       // Two values give " -name @(q1, q2)", each element passed through quoteString.
       string str = "@(";
-      int objectValue = 0;
-      while (objectValue < values.Count)
+      int i = 0;
+      while (i < values.Count)
       {
-        if (objectValue > 0)
+        if (i > 0)
           str += ", ";
-        str += this.quoteString(values[objectValue]);
-        objectValue++;
+        str += this.quoteString(values[i]);
+        i++;
       }
       str += ")";
       return " -" + name + " " + str;

@@ -18,17 +18,17 @@ namespace mideDor
         {
             Record schemaCmdletRecord = null;
             schema.TryGetValue(cmdlet, out schemaCmdletRecord);
-            Record additionalParamsRecord = null;
+            Record schemaParamsRecord = null;
             if (schemaCmdletRecord != null)
             {
-                additionalParamsRecord = schemaCmdletRecord["Parameters"];
+                schemaParamsRecord = schemaCmdletRecord["Parameters"];
             }
             String s = "";
             List<String> toRemove = new List<string>();
 
             foreach (string key in record)
             {
-                dynamic o = record.GetValues(key);
+                dynamic values = record.GetValues(key);
                 String paramName = translateFieldName(cmdlet, key);
                 if (cmdlet.Equals("New-MgUser") || cmdlet.Equals("Update-MgUser"))
                 {
@@ -37,7 +37,7 @@ namespace mideDor
                         // For the Mg user cmdlets, a password field becomes a PasswordProfile
                         // hashtable rather than its own parameter. The continue also keeps the
                         // field in the record.
-                        s += " -PasswordProfile @{Password = " + quoteString(o[0]) + "}";
+                        s += " -PasswordProfile @{Password = " + quoteString(values[0]) + "}";
                         continue;
                     }
                 }
@@ -45,23 +45,23 @@ namespace mideDor
                 // Without a schema entry for the cmdlet, any field name made only of word
                 // characters is passed through. With one, only parameters listed in the schema are
                 // emitted, and other fields stay in the record.
-                if (additionalParamsRecord == null ? Regex.IsMatch(paramName, @"^\w+$") : additionalParamsRecord.ContainsKey(paramName))
+                if (schemaParamsRecord == null ? Regex.IsMatch(paramName, @"^\w+$") : schemaParamsRecord.ContainsKey(paramName))
                 {
-                    if (additionalParamsRecord != null)
+                    if (schemaParamsRecord != null)
                     {
-                        var thisAdditionalParamProperties = additionalParamsRecord[paramName];
-                        if (thisAdditionalParamProperties.isSwitch)
+                        var paramProperties = schemaParamsRecord[paramName];
+                        if (paramProperties.isSwitch)
                         {
                             s += " -" + paramName;
                             // A switch is present unless its first value is "false" in any case,
                             // which emits "-Name:$false". An empty value list still turns the
                             // switch on.
-                            if (o.Count > 0 && o[0].ToString().Equals("false", StringComparison.OrdinalIgnoreCase))
+                            if (values.Count > 0 && values[0].ToString().Equals("false", StringComparison.OrdinalIgnoreCase))
                             {
                                 s += ":$false";
                             }
                         }
-                        else if (thisAdditionalParamProperties.isMV)
+                        else if (paramProperties.isMV)
                         {
                             if (cmdlet.Equals("Set-MgUserLicense"))
                             {
@@ -71,42 +71,42 @@ namespace mideDor
                             }
                             else
                             {
-                                s += getMultiValuedParams(paramName, o);
+                                s += getMultiValuedParams(paramName, values);
                             }
                         }
-                        else if (o.Count > 0)
+                        else if (values.Count > 0)
                         {
-                            if (thisAdditionalParamProperties.isBoolean) {
-                                s += " -" + paramName + " " + ((o[0].ToString().Equals("false", StringComparison.OrdinalIgnoreCase)) ? "$false" : "$true");
+                            if (paramProperties.isBoolean) {
+                                s += " -" + paramName + " " + ((values[0].ToString().Equals("false", StringComparison.OrdinalIgnoreCase)) ? "$false" : "$true");
                             }
-                            else if (thisAdditionalParamProperties.isCredential)
+                            else if (paramProperties.isCredential)
                             {
                                 // A credential needs a username and a password, so any other count
                                 // is rejected as a bad request.
-                                if (o.Count != 2)
+                                if (values.Count != 2)
                                 {
                                     throw new ExchangeException(paramName + " requires exactly two values: username and password", System.Net.HttpStatusCode.BadRequest);
                                 }
                                 String credValue = "(New-Object System.Management.Automation.PsCredential(";
-                                credValue += quoteString(o[0]);
+                                credValue += quoteString(values[0]);
                                 credValue += ", ";
-                                credValue += "(ConvertTo-SecureString " + quoteString(o[1]) + " -AsPlainText -Force)";
+                                credValue += "(ConvertTo-SecureString " + quoteString(values[1]) + " -AsPlainText -Force)";
                                 credValue += "))";
 
                                 s += " -" + paramName + " " + credValue;
                             }
-                            else if (thisAdditionalParamProperties.isSecureString)
+                            else if (paramProperties.isSecureString)
                             {
-                                s += " -" + paramName + " (ConvertTo-SecureString " + quoteString(o[0]) + " -AsPlainText -Force)";
+                                s += " -" + paramName + " (ConvertTo-SecureString " + quoteString(values[0]) + " -AsPlainText -Force)";
                             }
-                            else if (thisAdditionalParamProperties.isBinary)
+                            else if (paramProperties.isBinary)
                             {
-                                s += " -" + paramName + " ([System.Convert]::FromBase64String(" + quoteString(o[0]) + "))";
+                                s += " -" + paramName + " ([System.Convert]::FromBase64String(" + quoteString(values[0]) + "))";
                             }
                             else
                             {
-                                s += formatArg(paramName, o[0]);
-                                s += getMailNicknameParamIfNecessary(cmdlet, record, paramName, o[0]);
+                                s += formatArg(paramName, values[0]);
+                                s += getMailNicknameParamIfNecessary(cmdlet, record, paramName, values[0]);
                             }
                         }
                         else
@@ -118,7 +118,7 @@ namespace mideDor
                     }
                     else
                     {
-                        s += formatArg(paramName, (o.Count == 0) ? "" : o[0]);
+                        s += formatArg(paramName, (values.Count == 0) ? "" : values[0]);
                     }
 
                     // Identity, Id, DomainController and TenantId stay in the record after use.
@@ -138,7 +138,7 @@ namespace mideDor
             }
             
             //stop the Confirm prompt if on a SwitchParameter
-            s += (s.Length > 0 && additionalParamsRecord != null && additionalParamsRecord.ContainsKey("Confirm") && (additionalParamsRecord["Confirm"].isSwitch)) ? " -Confirm:$false" : "";
+            s += (s.Length > 0 && schemaParamsRecord != null && schemaParamsRecord.ContainsKey("Confirm") && (schemaParamsRecord["Confirm"].isSwitch)) ? " -Confirm:$false" : "";
             // Appended last because it receives the finished parameter string along with the
             // cmdlet name.
             s += getRequiredDefaultParamsForMgResources(s, cmdlet);

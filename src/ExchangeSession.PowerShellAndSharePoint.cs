@@ -345,11 +345,11 @@ namespace mideDor
 
 		private void defineSchemaHelpers(ICollection<Command> cmds)
 		{
-			this.setGetEvvebexCommandSchema(cmds);
+			this.setGetEvveBexCommandSchema(cmds);
 			this.setGetEvveBexCommandSchemaExchange(cmds);
 		}
 
-		private void setGetEvvebexCommandSchema(ICollection<Command> cmds)
+		private void setGetEvveBexCommandSchema(ICollection<Command> cmds)
 		{
 			// Emits a parameter schema as JSON for any command. Commands from the Exchange module
 			// are delegated to the Exchange-specific variant, and unknown commands return $null.

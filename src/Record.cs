@@ -220,10 +220,7 @@ namespace mideDor
             Dictionary<string, object> d = new Dictionary<string, object>();
             foreach (var p in this.dictionary)
             {
-                var k = p.Key;
-                var v = p.Value;
-
-                d.Add(k, v);
+                d.Add(p.Key, p.Value);
             }
 
             return d;
@@ -368,9 +365,9 @@ namespace mideDor
         
         internal dynamic GetAndRemove(string key)
         {
-            var valye = this[key];
+            var value = this[key];
             this.Remove(key);
-            return valye;
+            return value;
         }
     }
 }
