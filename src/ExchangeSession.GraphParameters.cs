@@ -73,23 +73,22 @@ namespace mideDor
             bool first = true;
             foreach (string item in values)
             {
-                string itemStr = (string)item;
                 // A value that looks like a GUID (8-4-4-4-12 hex digits, any case) is taken as a
                 // SkuId and used without a lookup.
-                if (Regex.IsMatch(itemStr, @"^[a-f0-9]{8}-([a-f0-9]{4}-){3}[a-f0-9]{12}$", RegexOptions.IgnoreCase))
+                if (Regex.IsMatch(item, @"^[a-f0-9]{8}-([a-f0-9]{4}-){3}[a-f0-9]{12}$", RegexOptions.IgnoreCase))
                 {
-                    skuIds.Add(itemStr);
+                    skuIds.Add(item);
                 }
                 else
                 {
                     if (first)
                     {
-                        getSubscribedSkuCmd += $"($_.SkuPartNumber -eq {quoteString(itemStr)})";
+                        getSubscribedSkuCmd += $"($_.SkuPartNumber -eq {quoteString(item)})";
                         first = false;
                     }
                     else
                     {
-                        getSubscribedSkuCmd += $" -or ($_.SkuPartNumber -eq {quoteString(itemStr)})";
+                        getSubscribedSkuCmd += $" -or ($_.SkuPartNumber -eq {quoteString(item)})";
                     }
                 }
             }

@@ -37,7 +37,7 @@ namespace mideDor
         bool spol;
         bool noex;
 
-        public static readonly long ONEHOURTICKS = 36000000000;
+        public static readonly long ONEHOURTICKS = TimeSpan.TicksPerHour;
         public static readonly string EX2K7_PREFIX = "EX2K7:";
         public static readonly string MSOL_PREFIX = "MSOL:";
         public static readonly string MSOL_NOEX_PREFIX = "MSOL-NOEX:";
@@ -366,7 +366,7 @@ namespace mideDor
             {
                 if (schemaEntry != null)
                 {
-                    Record schemaRecord = this.jsonSerializer.Deserialize(new StringReader((schemaEntry.BaseObject as string)), typeof(Record)) as Record;
+                    Record schemaRecord = this.jsonSerializer.Deserialize(new StringReader(schemaEntry.BaseObject as string), typeof(Record)) as Record;
                     newSchema.Add(schemaRecord["Name"] as string, schemaRecord);
                 }
             }

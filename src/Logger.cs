@@ -21,7 +21,7 @@ namespace mideDor
             {
                 try
                 {
-                    logWriter = File.AppendText(@Path.Combine(Path.GetTempPath(), "mideDor.log"));
+                    logWriter = File.AppendText(Path.Combine(Path.GetTempPath(), "mideDor.log"));
                     info("Starting...");
                 }
                 catch (Exception e) {}
